@@ -5,13 +5,14 @@ passed=0 failed=0
 top=$(mktemp -d) && chmod 755 "$top" && trap 'rm -rf "$top"' EXIT
 b64() { printf '%s' "$1" | base64 -w0; }
 TOOL=$(b64 '["Tool"]') ANY=$(b64 '[]')
+uninstall=.mono/registry/CurrentUser/software/microsoft/windows/currentversion/uninstall
 
 fresh() { # a new empty folder as current folder and home
     cd "$(mktemp -d -p "$top")" && export HOME=$PWD MONO_IOMAP=all
 }
 
 entry() { # entry KEY NAME VALUE [NAME VALUE]...: an Uninstall key of the current user
-    local dir=$HOME/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/uninstall/$1
+    local dir=$HOME/$uninstall/$1
     mkdir -p "$dir"; shift
     { echo '<values>'
       while [ $# -gt 0 ]; do printf '<value name="%s" type="string">%s</value>\n' "$1" "$2"; shift 2; done
@@ -46,7 +47,7 @@ check 'exe name with a slash' '' 2 mono "$exe" a/tool.exe "$TOOL" "$ANY"
 check 'argument not base64' ERROR:LOOKUP 4 mono "$exe" tool.exe '%%' "$ANY"
 
 fresh; entry tool DisplayName Tool DisplayIcon 'C:\tool.exe'; touch 'C:\tool.exe'; cp "$exe" .
-chmod -R a+rX .; chmod 000 .mono/registry/CurrentUser/software/microsoft/windows/currentversion/uninstall/tool/values.xml
+chmod -R a+rX .; chmod 000 "$uninstall/tool/values.xml"
 check 'unreadable entry' ERROR:REGISTRY_ACCESS 3 setpriv --reuid=nobody --regid=nogroup --clear-groups mono ./find-installed-app.exe tool.exe "$TOOL" "$ANY"
 
 echo "$passed passed, $failed failed"
