@@ -57,8 +57,8 @@ public static class InstalledApp
         {
             try
             {
-                using (var machine = RegistryKey.OpenBaseKey(hive, view))
-                using (var root = machine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall"))
+                using (var baseKey = RegistryKey.OpenBaseKey(hive, view))
+                using (var root = baseKey.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall"))
                 {
                 if (root == null) continue;
                 foreach (var subKeyName in root.GetSubKeyNames())
